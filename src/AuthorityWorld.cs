@@ -138,10 +138,10 @@ internal sealed class AuthorityWorld
             if (now < node.NotBefore) continue;
             Attempts++;
             var attempt = node.Apply(Grid.Owner(node.Cell));
-            // Only a Pending result stays queued; Applied and Dropped both leave the set.
+            // Only a Pending result stays queued; Done and Dropped both leave the set.
             if (attempt != ApplyResult.Pending) pending.Remove(node);
             if (attempt == ApplyResult.Dropped) node.Managed = false;
-            else if (attempt == ApplyResult.Applied && keepOnExit && !node.Removed) Confirm(node);
+            else if (attempt == ApplyResult.Done && keepOnExit && !node.Removed) Confirm(node);
         }
         scratch.Clear();
     }

@@ -70,7 +70,7 @@ namespace TooManyLagsStandalone
             }
             // Mobs forward only damage; other kinds defer to the catalog's per-kind list of owner
             // methods.
-            if (kind != Kinds.Mobs) return ObjectCatalog.OwnerRequest(kind, method);
+            if (kind != Kinds.None) return ObjectCatalog.OwnerRequest(kind, method);
             return method == "RPC_Damage".GetStableHashCode();
         }
 
@@ -84,14 +84,14 @@ namespace TooManyLagsStandalone
             // Signs and Portals carry text; both parties must support it.
             if ((kind == Kinds.Signs || kind == Kinds.Portals) &&
                 (!Plugin.Network.TextCapable(data.GetOwner()) || !Plugin.Network.TextCapable(target))) return false;
-            if (kind == Kinds.Mobs && (!Plugin.Network.MobCapable(target) || !Plugin.Network.MobCapable(data.GetOwner()))) return false;
+            if (kind == Kinds.None && (!Plugin.Network.MobCapable(target) || !Plugin.Network.MobCapable(data.GetOwner()))) return false;
             // A party without this plugin is "native"; ownership can then only be moved directly
             // with SetOwner, which mobs never allow.
             bool nativeSource = !Plugin.Network.Capable(data.GetOwner());
             bool nativeTarget = !Plugin.Network.Capable(target);
             if (nativeSource || nativeTarget)
             {
-                if (kind == Kinds.Mobs || !controller.NativeTransferSafe(data)) return false;
+                if (kind == Kinds.None || !controller.NativeTransferSafe(data)) return false;
             }
             Job existing;
             if (jobs.TryGetValue(data.m_uid, out existing))
@@ -178,7 +178,7 @@ namespace TooManyLagsStandalone
                         // settle.
                         if (!receiptJob.SnapshotKnown &&
                             controller.Available(receipt.Source, receiptJob.Data.GetPosition()) && object.ReferenceEquals(receiptJob.SourcePeer, ZNet.instance.GetPeer(receipt.Source)))
-                            Plugin.Network.Send(receipt.Source, Message.Query, p => Write(p, receiptJob));
+                            Plugin.Network.Send(receipt.Source, Message.Status, p => Write(p, receiptJob));
                         else if (!receiptJob.SnapshotKnown)
                         {
                             receiptJob.SnapshotKnown = true;
@@ -252,7 +252,7 @@ namespace TooManyLagsStandalone
                 if (state.Phase != HandoffPhase.Prepare && state.Phase != HandoffPhase.Commit && state.Phase != HandoffPhase.Reconciling) continue;
                 // The commit is sent once; later resends are queries so the source does not apply
                 // it twice.
-                Message message = state.Phase == HandoffPhase.Prepare ? Message.Prepare : (job.SentCommit ? Message.Query : Message.Commit);
+                Message message = state.Phase == HandoffPhase.Prepare ? Message.Prepare : (job.SentCommit ? Message.Status : Message.Commit);
                 if (message == Message.Commit) job.SentCommit = true;
                 long participant = state.Phase == HandoffPhase.Prepare ? state.Target : state.Source;
                 // Prepare retries every 0.5 seconds, commit and query every 2 seconds.
@@ -285,7 +285,7 @@ namespace TooManyLagsStandalone
             if (message == Message.Activated)
             {
                 ushort revision = packet.ReadUShort();
-                uint state = packet.ReadUInt();
+                uint activation = packet.ReadUInt();
                 Receipt retired;
                 // A late activation first settles a finished handoff's receipt, then falls back to
                 // a job still in flight.
@@ -293,7 +293,7 @@ namespace TooManyLagsStandalone
                     retired.Revision == revision && object.ReferenceEquals(retired.Job.TargetPeer, ZNet.instance.GetPeer(sender)))
                 {
                     retired.Activated = true;
-                    retired.Job.ActivationState = state;
+                    retired.Job.ActivationState = activation;
                     RefreshReceipt(id, retired);
                     controller.Wake(id);
                     RequestRouter.Flush(id, Time.unscaledTime);
@@ -303,7 +303,7 @@ namespace TooManyLagsStandalone
                     job.State.Revision + 1 == revision && object.ReferenceEquals(job.TargetPeer, ZNet.instance.GetPeer(sender)))
                 {
                     job.Activated = true;
-                    job.ActivationState = state;
+                    job.ActivationState = activation;
                 }
                 return;
             }

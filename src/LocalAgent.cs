@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Reflection;
 using System.Reflection.Emit;
-using RealityCheck;
 using HarmonyLib;
 using UnityEngine;
 
@@ -115,7 +114,7 @@ namespace TooManyLagsStandalone
             // inventory whose container belongs to this very view; only such objects may be judged
             // by the player's reference zone instead of their own position.
             state.FixedRoot =
-                state.Kind != Kinds.Invalid && state.Actor == null && value.m_persistent && !value.m_distant &&
+                state.Kind != Kinds.None && state.Actor == null && value.m_persistent && !value.m_distant &&
                 value.transform.parent == null && found.Length <= 1 &&
                 ObjectCatalog.Stationary(value.gameObject, state.Kind) &&
                 (state.Container == null ||
@@ -194,9 +193,9 @@ namespace TooManyLagsStandalone
                 // SetOwner advances it by one.
                 if (Ready(ticket.Id, me, (ushort) (ticket.Revision + 1), ticket.MinimumState))
                 {
-                    // Kinds.Invalid marks a hostile-creature ticket; its target is adopted only if
+                    // Kinds.None marks a hostile-creature ticket; its target is adopted only if
                     // no target was yet written under this client's id.
-                    if (ticket.Kind == Kinds.Invalid && activationData.GetLong(MobPolicy.WriterKey, 0) != me) Adopt(activationData, ticket.MobTarget);
+                    if (ticket.Kind == Kinds.None && activationData.GetLong(MobPolicy.WriterKey, 0) != me) Adopt(activationData, ticket.MobTarget);
                     PublishOwned(activationData);
                     Activation(ticket, activationData.OwnerRevision);
                 }
@@ -209,7 +208,7 @@ namespace TooManyLagsStandalone
                 ZDO data = ZDOMan.instance.GetZDO(ticket.Id);
                 ZNetView view = data != null ? ZNetScene.instance.FindInstance(data) : null;
                 bool ready = data != null && data.IsValid() && data.GetOwner() == ticket.Source && data.OwnerRevision == ticket.Revision && view && view.IsValid() && view.gameObject.activeInHierarchy && AreaReady(data.GetPosition(), view);
-                if (ready && ticket.Kind == Kinds.Invalid)
+                if (ready && ticket.Kind == Kinds.None)
                 {
                     Character target = TargetInstance(ticket.MobTarget);
                     // Creature handoffs also need creature handling enabled, an AI, an eligible
@@ -255,7 +254,7 @@ namespace TooManyLagsStandalone
             if (data == null || !data.IsValid() || data.GetOwner() != ticket.Source || data.OwnerRevision != ticket.Revision || !view || !view.IsValid() || !ReferenceEquals(view.GetZDO(), data) || !view.gameObject.activeInHierarchy || data.OwnerRevision == ushort.MaxValue) return 0;
             if (TextEditBusy != null && TextEditBusy(data)) return 0;
             ViewState state = State(view); Character target;
-            if (ticket.Kind == Kinds.Invalid)
+            if (ticket.Kind == Kinds.None)
             {
                 target = state.Ai ? TargetEvents.Read(state.Ai) : null;
                 if (!MobsEnabled || !state.Ai || !state.Actor || !MobPolicy.Eligible(data) || state.Actor.IsDead() || state.Actor.IsBoss() || !(target is Player) || target.IsDead() || target.GetZDOID() != ticket.MobTarget) return 0;
@@ -332,7 +331,7 @@ namespace TooManyLagsStandalone
             {
                 // Adoption runs at most once per ticket, before final readiness, so the creature
                 // already chases the same player while activation waits.
-                if (!ticket.Adopted && ticket.Kind == Kinds.Invalid) { Adopt(data, ticket.MobTarget); ticket.Adopted = true; }
+                if (!ticket.Adopted && ticket.Kind == Kinds.None) { Adopt(data, ticket.MobTarget); ticket.Adopted = true; }
                 if (final && Ready(ticket.Id, ZDOMan.GetSessionID(), (ushort) (ticket.Revision + 1), ticket.MinimumState)) { prepared.Remove(data.m_uid); PublishOwned(data); Activation(ticket, data.OwnerRevision); }
             }
             if (blocked.ContainsKey(data.m_uid)) UseEnded(data.m_uid);
@@ -430,7 +429,7 @@ namespace TooManyLagsStandalone
                 // A ready cancel is sent only to the server peer that received the advertisement;
                 // after a reconnect the old peer differs and nothing is sent.
                 if (ZNet.instance && ReferenceEquals(advertisement.Peer, ZNet.instance.GetServerPeer()))
-                    Plugin.Network.ToServer(Message.ReadyCancel, p => { p.Write(advertisement.Token); p.Write(advertisement.Id); });
+                    Plugin.Network.ToServer(Message.ReadyLost, p => { p.Write(advertisement.Token); p.Write(advertisement.Id); });
             }
             ZDO data = view.GetZDO();
             if (data != null) { prepared.Remove(data.m_uid); blocked.Remove(data.m_uid); refill.Remove(data.m_uid); }
@@ -446,7 +445,7 @@ namespace TooManyLagsStandalone
             ZNetView view = ZNetScene.instance.FindInstance(data);
             if (!view || !view.IsValid() || !view.gameObject.activeInHierarchy) return false;
             Kinds kind = State(view).Kind;
-            return kind != Kinds.Invalid ? ObjectCatalog.OwnerRequest(kind, method) : State(view).Ai && method == "RPC_Damage".GetStableHashCode();
+            return kind != Kinds.None ? ObjectCatalog.OwnerRequest(kind, method) : State(view).Ai && method == "RPC_Damage".GetStableHashCode();
         }
 
         internal bool RequestScope(ZDO data, int method)
@@ -455,7 +454,7 @@ namespace TooManyLagsStandalone
             ZNetView view = ZNetScene.instance.FindInstance(data);
             if (!view || !view.IsValid()) return true;
             ViewState state = State(view);
-            return state.Kind != Kinds.Invalid ? ObjectCatalog.OwnerRequest(state.Kind, method) : state.Ai && method == "RPC_Damage".GetStableHashCode();
+            return state.Kind != Kinds.None ? ObjectCatalog.OwnerRequest(state.Kind, method) : state.Ai && method == "RPC_Damage".GetStableHashCode();
         }
 
         internal void Outgoing(ZDOID id, int method)
@@ -490,7 +489,7 @@ namespace TooManyLagsStandalone
             // Forwarding holds only while the record is fresh and the ZDO still shows exactly the
             // owner and revision set at commit.
             if (data == null || !forward.TryGetValue(data.m_uid, out forwarding) || Time.unscaledTime > forwarding.Until || data.GetOwner() != forwarding.Owner || data.OwnerRevision != forwarding.Revision) return false;
-            return forwarding.Kind != Kinds.Invalid ? ObjectCatalog.OwnerRequest(forwarding.Kind, method) : method == "RPC_Damage".GetStableHashCode();
+            return forwarding.Kind != Kinds.None ? ObjectCatalog.OwnerRequest(forwarding.Kind, method) : method == "RPC_Damage".GetStableHashCode();
         }
         internal bool Prepared(ZDOID id) { return prepared.ContainsKey(id); }
         internal bool NeedsFinalImport(ZDO data)
@@ -509,7 +508,7 @@ namespace TooManyLagsStandalone
             owner = 0; revision = 0; Forward forwarding;
             // A missing ZDO still forwards, since the record alone names the new owner.
             if (!forward.TryGetValue(id, out forwarding) || Time.unscaledTime > forwarding.Until || (data != null && (data.GetOwner() != forwarding.Owner || data.OwnerRevision != forwarding.Revision))) return false;
-            if ((forwarding.Kind != Kinds.Invalid ? !ObjectCatalog.OwnerRequest(forwarding.Kind, method) : method != "RPC_Damage".GetStableHashCode())) return false;
+            if ((forwarding.Kind != Kinds.None ? !ObjectCatalog.OwnerRequest(forwarding.Kind, method) : method != "RPC_Damage".GetStableHashCode())) return false;
             owner = forwarding.Owner; revision = forwarding.Revision; return true;
         }
 

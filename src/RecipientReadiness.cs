@@ -41,7 +41,7 @@ namespace TooManyLagsStandalone {
             if (Time.unscaledTime >= proof.Next) {
                 proof.Next = Time.unscaledTime + 0.5f;
                 ZDOMan.instance.ForceSendZDO(owner, data.m_uid);
-                Plugin.Network.Send(owner, Message.ReadyRequest, p => {
+                Plugin.Network.Send(owner, Message.Ready, p => {
                     p.Write(proof.Token); p.Write(data.m_uid); p.Write(owner);
                     p.Write(proof.Revision); p.Write(proof.Minimum);
                 });
