@@ -97,10 +97,7 @@ internal static class Program
                 case "quit": return false;
                 case "wait": resumeAt = Time.unscaledTime + Number(words[1]); break;
                 case "move": if (player) player.transform.position = new Vector3(Number(words[1]), 0, Number(words[2])); break;
-                case "look":
-                    if (GameCamera.instance) GameCamera.instance.Look(Number(words[1]));
-                    if (player) player.transform.rotation = Quaternion.Euler(0, Number(words[1]), 0);
-                    break;
+                case "look": if (GameCamera.instance) GameCamera.instance.Look(Number(words[1])); break;
                 case "use": Find(words[1])?.GetComponent<Interactable>()?.Interact(player); break;
                 case "open": Find(words[1])?.GetComponent<Container>()?.Interact(player); break;
                 case "close": InventoryGui.instance?.Hide(); break;
