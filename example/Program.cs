@@ -45,7 +45,12 @@ internal static class Program
         var game = new GameObject("_GameMain");
         foreach (Type type in new[] { typeof(ZoneSystem), typeof(ZNetScene), typeof(InventoryGui), typeof(TextInput), typeof(MessageHud), typeof(GameCamera), typeof(Terminal) }) game.AddComponent(type);
         if (server) Layout();
-        if (!dedicated) ZDOMan.instance.CreateNewZDO(Vector3.zero, "Player".GetStableHashCode()).Set(Player.s_playerName, name);
+        if (!dedicated)
+        {
+            ZDO player = ZDOMan.instance.CreateNewZDO(Vector3.zero, "Player".GetStableHashCode());
+            player.Set(Player.s_playerName, name);
+            player.Set(ZDOVars.s_health, 100f);
+        }
         Console.WriteLine(name + " uid " + ZDOMan.GetSessionID());
 
         new Thread(() => { for (string line; (line = Console.ReadLine()) != null;) lines.Add(line); lines.CompleteAdding(); }) { IsBackground = true }.Start();
