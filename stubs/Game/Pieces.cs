@@ -49,8 +49,10 @@ public class Container : RoutedPiece, Interactable
     public ZNetView m_rootObjectOverride;
     private bool m_loading;
 
+    // A new instance loads its inventory from the ZDO during its first frame.
     protected override void Awake()
     {
+        m_loading = true;
         m_nview = m_rootObjectOverride ? m_rootObjectOverride : GetComponentInParent<ZNetView>(true);
         m_nview.Register("RPC_RequestOpen", (Action<long, long>)RPC_RequestOpen);
         m_nview.Register("RPC_RequestStack", (Action<long, long>)RPC_RequestStack);
@@ -60,8 +62,11 @@ public class Container : RoutedPiece, Interactable
         m_nview.Register("RPC_TakeAllResponse", (Action<long, bool>)RPC_TakeAllResponse);
     }
 
+    private void Update() => m_loading = false;
+
     public bool Interact(Humanoid user)
     {
+        if (m_loading) return false;
         Console.WriteLine("Requesting " + name + " from " + m_nview.GetZDO().GetOwner());
         Request("RPC_RequestOpen", ZDOMan.GetSessionID());
         return true;
