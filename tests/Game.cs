@@ -104,13 +104,17 @@ internal sealed class Game : IDisposable
         return false;
     }
 
-    // A modded client is confirmed once the server answers its config requests.
+    // A modded client is confirmed once the server answers its config request; it asks again
+    // only while it is refused at once.
     internal void Confirmed()
     {
-        for (int tries = 0; tries < 30; tries++)
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (DateTime.UtcNow < until)
         {
             Send("tml_config HighTargetPingMs");
-            if (Next("admin rights|^HighTargetPingMs = ", 1) != null) return;
+            Match reply = Expect("admin rights|^HighTargetPingMs = |compatible TooManyLags");
+            if (!reply.Value.Contains("compatible")) return;
+            Thread.Sleep(200);
         }
         throw new Xunit.Sdk.XunitException("Not confirmed by the server. Output:\n" + Output);
     }

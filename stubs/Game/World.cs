@@ -395,6 +395,14 @@ public class ZNetScene : MonoBehaviour
 
     private void Update()
     {
+        // An owner's transform moves its ZDO; everyone else's transform follows the ZDO.
+        foreach (var pair in instances)
+        {
+            Transform transform = pair.Value.transform;
+            if (!pair.Key.IsValid()) continue;
+            if (pair.Key.IsOwner()) { pair.Key.SetPosition(transform.position); pair.Key.SetRotation(transform.rotation); }
+            else { transform.position = pair.Key.GetPosition(); transform.rotation = pair.Key.GetRotation(); }
+        }
         foreach (var pair in instances.ToArray())
             if (ZDOMan.instance == null || !pair.Key.IsValid() || !IsAreaReady(pair.Key.GetPosition()))
             {
@@ -404,13 +412,6 @@ public class ZNetScene : MonoBehaviour
         if (ZDOMan.instance == null) return;
         foreach (ZDO zdo in ZDOMan.instance.Objects.ToArray())
             if (!instances.ContainsKey(zdo) && builders.TryGetValue(zdo.GetPrefab(), out var build) && IsAreaReady(zdo.GetPosition())) Create(zdo, build);
-        // An owner's transform moves its ZDO; everyone else's transform follows the ZDO.
-        foreach (var pair in instances)
-        {
-            Transform transform = pair.Value.transform;
-            if (pair.Key.IsOwner()) { pair.Key.SetPosition(transform.position); pair.Key.SetRotation(transform.rotation); }
-            else { transform.position = pair.Key.GetPosition(); transform.rotation = pair.Key.GetRotation(); }
-        }
     }
 
     private void Create(ZDO zdo, Action<GameObject> build)
