@@ -146,10 +146,9 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description; AcceptableValues = acceptableValues; Tags = tags;
+            Description = description; AcceptableValues = acceptableValues;
         }
     }
 
@@ -191,8 +190,7 @@ namespace BepInEx.Configuration
     {
         private T value;
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, typeof(T), description) { value = DefaultValue = defaultValue; }
-        public T DefaultValue { get; }
+            : base(file, definition, typeof(T), description) { value = defaultValue; }
         public T Value { get => value; set { this.value = value; Changed(); } }
         public override object BoxedValue { get => value; set => Value = (T)value; }
         internal override void Assign(object stored) => value = (T)stored;
@@ -200,8 +198,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
         protected static string Text(object value) => Convert.ToString(value, CultureInfo.InvariantCulture);
@@ -211,7 +207,7 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) { MinValue = minValue; MaxValue = maxValue; }
+        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
         public override bool IsValid(object value) => value is T v && MinValue.CompareTo(v) <= 0 && MaxValue.CompareTo(v) >= 0;
         public override string ToDescriptionString() => "# Acceptable value range: From " + Text(MinValue) + " to " + Text(MaxValue);
     }
@@ -219,7 +215,7 @@ namespace BepInEx.Configuration
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public T[] AcceptableValues { get; }
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
+        public AcceptableValueList(params T[] acceptableValues) { AcceptableValues = acceptableValues; }
         public override bool IsValid(object value) => value is T v && AcceptableValues.Contains(v);
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => Text(v)));
     }

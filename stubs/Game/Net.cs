@@ -302,7 +302,6 @@ public class ZNet : MonoBehaviour
     private bool server, dedicated;
     private string folder = ".", playerName = "";
     private float nextReference;
-    private Vector3 referencePosition;
 
     private void Awake()
     {
@@ -415,9 +414,8 @@ public class ZNet : MonoBehaviour
     public ZNetPeer GetServerPeer() => server ? null : peers.Find(p => p.m_server);
     public ZNetPeer GetPeer(long uid) => peers.Find(p => p.m_uid == uid);
     public List<ZNetPeer> GetPeers() => peers;
-    // The local player's position, or the point set while there is none (the spawn point).
-    public Vector3 GetReferencePosition() => Player.m_localPlayer ? Player.m_localPlayer.transform.position : referencePosition;
-    public void SetReferencePosition(Vector3 point) => referencePosition = point;
+    // The local player's position, or the spawn point (the origin) while there is none.
+    public Vector3 GetReferencePosition() => Player.m_localPlayer ? Player.m_localPlayer.transform.position : Vector3.zero;
 
     // One name a line in adminlist.txt in the server's folder.
     public bool IsAdmin(string hostName)

@@ -110,11 +110,10 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public readonly string Command, Description;
         private readonly ConsoleEvent action;
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, bool hideBehindDevCommands = false, ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyAdmin = false)
         {
-            Command = command; Description = description; this.action = action;
+            this.action = action;
             commands[command] = this;
         }
         internal void Run(ConsoleEventArgs args) => action(args);
