@@ -121,7 +121,7 @@ public class MonsterAI : BaseAI
         m_timeSinceSensedTargetCreature += dt;
         Character nearest = null;
         float best = 30f * 30f;
-        foreach (Character other in characters)
+        foreach (Character other in Character.characters)
         {
             float distance = (other.transform.position - transform.position).sqrMagnitude;
             if (other != m_character && !other.IsDead() && distance <= best && IsEnemy(m_character, other)) { nearest = other; best = distance; }
@@ -129,6 +129,4 @@ public class MonsterAI : BaseAI
         if (nearest != target) Console.WriteLine(name + " targets " + (nearest ? nearest.name : "nobody"));
         m_targetCreature = nearest;
     }
-
-    private static List<Character> characters => Character.characters;
 }
