@@ -30,10 +30,10 @@ namespace TooManyLagsStandalone {
             // Non-persistent or distant views are never claimed, and that result is not cached
             // because it depends on the instance.
             if (!view || !view.IsValid() || !view.m_persistent || view.m_distant) return Kinds.None;
-            Kinds result; if (prefabs.TryGetValue(hash, out result)) return result;
-            // Loose drops are recorded before classifying, because Classify returns None for
-            // ItemDrop and would otherwise hide them.
+            // Loose drops are recorded before the cache is read, because Classify returns None for
+            // ItemDrop and would otherwise hide them, and Prefab may have cached that None.
             if (view.GetComponent<ItemDrop>()) looseDrops.Add(hash);
+            Kinds result; if (prefabs.TryGetValue(hash, out result)) return result;
             result = Classify(view.gameObject);
             if ((result & enabled) == 0) result = Kinds.None;
             if (NativeOwnership.SafePrefab(view.gameObject, result)) nativeSafe.Add(hash);

@@ -137,6 +137,24 @@ public class ProtocolTests
         Assert.Equal(Kinds.Containers, ObjectCatalog.Classify(root));
     }
 
+    [Fact]
+    public void CatalogRecordsALooseDropWhosePrefabWasClassifiedFirst()
+    {
+        var scene = new GameObject("scene").AddComponent<ZNetScene>();
+        try
+        {
+            scene.AddPrefab("probe drop", root => { root.AddComponent<ZNetView>().m_persistent = true; root.AddComponent<ItemDrop>(); });
+            int hash = "probe drop".GetStableHashCode();
+            var catalog = new ObjectCatalog(Kinds.Doors);
+            Assert.False(catalog.NativeTransferSafe(hash));
+            var view = Build(typeof(ItemDrop)).GetComponent<ZNetView>();
+            view.m_zdo = new ZDO(Chest);
+            Assert.Equal(Kinds.None, catalog.Instance(hash, view));
+            Assert.True(catalog.IsLooseDrop(hash));
+        }
+        finally { UnityEngine.Object.Destroy(scene.gameObject); }
+    }
+
     private sealed class Gate : Door { }
 
     private sealed class Lever : MonoBehaviour, Interactable
