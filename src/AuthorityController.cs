@@ -157,10 +157,10 @@ namespace TooManyLagsStandalone
                 foreach(PlayerPeer player in Players)
                 {
                     if(settings.Mobs && Plugin.Network.MobCapable(player.Uid)) mobPeers++;
-                    Vector3 refCenter=player.Character.GetPosition();
-                    Vector2s camera=ZoneSystem.GetZone(player.Reference),zone=ZoneSystem.GetZone(refCenter);
-                    if(TextEditMovement!=null) TextEditMovement(player.Uid,player.Character,refCenter);
-                    regionPeers.Add(new RegionPeer(player.Uid,new Cell(camera.x,camera.y),Finite(player.Reference),new Cell(zone.x,zone.y),Finite(refCenter)));
+                    Vector3 position=player.Character.GetPosition();
+                    Vector2s reference=ZoneSystem.GetZone(player.Reference),zone=ZoneSystem.GetZone(position);
+                    if(TextEditMovement!=null) TextEditMovement(player.Uid,player.Character,position);
+                    regionPeers.Add(new RegionPeer(player.Uid,new Cell(reference.x,reference.y),Finite(player.Reference),new Cell(zone.x,zone.y),Finite(position)));
                 }
                 // A change in which regions are shared marks interest for rebuilding in
                 // SyncInterest and invalidates mob ranks.

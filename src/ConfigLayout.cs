@@ -129,7 +129,7 @@ namespace TooManyLagsStandalone
         private static Dictionary<string, string> ReadValues(string text, Dictionary<string, Option> schema)
         {
             var result = new Dictionary<string, string>(StringComparer.Ordinal);
-            var layouts = new Dictionary<string, int>(StringComparer.Ordinal);
+            var scores = new Dictionary<string, int>(StringComparer.Ordinal);
             string section = "";
             foreach (string raw in Lines(text))
             {
@@ -152,10 +152,10 @@ namespace TooManyLagsStandalone
                     else if (key == "ServerOverlapCooldownSeconds") key = nameof(Config.OverlapOwnershipCooldownSeconds);
                 }
                 if (!schema.TryGetValue(key, out Option expected)) continue;
-                int layout = (section == expected.Section ? 20 : section.Length == 0 && key == nameof(Config.Enabled) ? 30 : 10) + (key == legacy ? 1 : 0);
-                if (!layouts.TryGetValue(key, out int existing) || existing <= layout)
+                int score = (section == expected.Section ? 20 : section.Length == 0 && key == nameof(Config.Enabled) ? 30 : 10) + (key == legacy ? 1 : 0);
+                if (!scores.TryGetValue(key, out int existing) || existing <= score)
                 {
-                    layouts[key] = layout;
+                    scores[key] = score;
                     result[key] = value;
                 }
             }

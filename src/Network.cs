@@ -258,14 +258,14 @@ internal sealed class Network
     if (message == Message.Welcome && !server && connection != null)
     {
       if (packet.ReadInt() != Protocol) return;
-      bool post = packet.ReadBool(), wide = packet.ReadBool();
+      bool enabled = packet.ReadBool(), mobs = packet.ReadBool();
       float interval = packet.ReadSingle(), overlap = packet.ReadSingle(), prediction = packet.ReadSingle();
       // Session values outside these ranges (interval 0.05 to 5, overlap 0 to 45, prediction 0 to
       // 0.5), or that are NaN or infinite, reject the whole Welcome and leave the connection not
       // Capable.
       if (float.IsNaN(interval) || float.IsInfinity(interval) || interval < 0.05f || interval > 5f || float.IsNaN(overlap) || float.IsInfinity(overlap) || overlap < 0f || overlap > 45f || float.IsNaN(prediction) || float.IsInfinity(prediction) || prediction < 0f || prediction > 0.5f) return;
       connection.SupportsText = packet.GetPos() < packet.Size() && packet.ReadBool();
-      Plugin.ApplySession(post, wide, interval, overlap, prediction); connection.Capable = Confirmed = true;
+      Plugin.ApplySession(enabled, mobs, interval, overlap, prediction); connection.Capable = Confirmed = true;
       return;
     }
     if (connection != null && !connection.Capable) return;
