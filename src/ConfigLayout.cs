@@ -107,8 +107,8 @@ namespace TooManyLagsStandalone
         private static Dictionary<string, Option> Schema()
         {
             var result = new Dictionary<string, Option>(StringComparer.Ordinal);
-            string section = "", layout = Template;
-            foreach (string raw in Lines(layout))
+            string section = "";
+            foreach (string raw in Lines(Template))
             {
                 string line = raw.Trim();
                 if (line.StartsWith("[", StringComparison.Ordinal) && line.EndsWith("]", StringComparison.Ordinal))

@@ -51,20 +51,20 @@ namespace TooManyLagsStandalone
         internal static bool Busy(Incinerator station)
         {
             // Without the reflected field the station is never reported busy.
-            return (bool)station && read != null && read(station);
+            return station && read != null && read(station);
         }
 
         // Only requests from a remote player to the local owner are considered.
         internal static bool Allow(Container inventory, long sender, string response)
         {
-            if (!Active || !(bool)inventory) return true;
+            if (!Active || !inventory) return true;
             // The root override, when set, is the object whose owner answers for this container.
             var view = inventory.m_rootObjectOverride ? inventory.m_rootObjectOverride : inventory.GetComponentInParent<ZNetView>(true);
             // Only the owner answers these RPCs, and the owner's own requests always pass.
-            if (!(bool)view || !view.IsValid() || !view.IsOwner() || sender == view.GetZDO().GetOwner()) return true;
+            if (!view || !view.IsValid() || !view.IsOwner() || sender == view.GetZDO().GetOwner()) return true;
             var station = view.GetComponent<Incinerator>();
             // Only the Incinerator's own container is guarded, and only while it is in use.
-            if (!(bool)station || station.m_container != inventory || !Busy(station)) return true;
+            if (!station || station.m_container != inventory || !Busy(station)) return true;
             // Complete only the requester's own inventory RPC.
             view.InvokeRPC(sender, response, false);
             return false;

@@ -559,7 +559,7 @@ namespace TooManyLagsStandalone
             // The ZDO is sent before the result so the owner and revisions in the reply match data
             // the server already has.
             bool present = data != null && data.IsValid(); if (present) ZDOMan.instance.ForceSendZDO(ticket.Id);
-            Reply(Message.Result, ticket, p => { p.Write(result); p.Write(present); p.Write(present ? data.GetOwner() : 0); p.Write(present ? data.OwnerRevision : (ushort) 0); p.Write((uint) (present ? data.DataRevision : 0)); });
+            Reply(Message.Result, ticket, p => { p.Write(result); p.Write(present); p.Write(present ? data.GetOwner() : 0); p.Write(present ? data.OwnerRevision : (ushort) 0); p.Write(present ? data.DataRevision : 0); });
         }
         static void Activation(Ticket ticket, ushort revision)
         {

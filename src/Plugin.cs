@@ -30,7 +30,7 @@ namespace TooManyLagsStandalone {
         /// </summary>
         internal static LocalAgent Local;
         internal static Settings Options;
-        internal static bool HooksActive { get { return !(Local == null); } }
+        internal static bool HooksActive { get { return Local != null; } }
         internal static bool TargetSupport { get { return Instance && Instance.targetSupport; } }
         private Harmony harmony;
         private Harmony layoutHarmony;

@@ -171,7 +171,7 @@ internal sealed class CameraPublisher
 {
     private readonly OwnershipCadence cadence;
     private readonly CameraPrediction prediction = new();
-    private global::ZDO previous;
+    private ZDO previous;
     private ZNet network;
     private ZDOMan world;
     private UnityEngine.Vector3 previousPosition;
