@@ -88,7 +88,7 @@ internal sealed class ConfigCommands
             if (live) apply(key);
             var normal = (server ? "HOST/SERVER: " : "LOCAL: ") + key + " = " + Value(value);
             return live ? normal + " (saved and applied; existing handoffs remain protected)." :
-                normal + (Pending(entry) ? " (saved). Takes effect after restarting the host/server; the current session is unchanged. Clients receive the new mode when reconnecting." : " (saved; matches the current session, no restart pending).");
+                normal + (Pending(entry) ? " (saved)." + RestartNotice : " (saved; matches the current session, no restart pending).");
         }
         catch (Exception failure)
         {

@@ -65,7 +65,7 @@ namespace TooManyLagsStandalone {
                     targetSupport = true;
                 } catch (Exception error) { MobFault(error); }
                 ConfigConsole.Register();
-                Logger.LogInfo("TooManyLags - Standalone 1.1.2 ready. Host-controlled settings; optional client camera and safeguards; player-owned simulation.");
+                Logger.LogInfo("TooManyLags - Standalone " + Version + " ready. Host-controlled settings; optional client camera and safeguards; player-owned simulation.");
             } catch (Exception error) {
                 // Any failure during setup unpatches everything and clears Network, so Update
                 // returns early and the plugin does nothing.
